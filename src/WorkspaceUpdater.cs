@@ -32,7 +32,7 @@ static class WorkspaceUpdater
             var executable = Path.Combine(target, "产品查找工作台.exe");
             // A parent that has already exited yields null and is not waited for. A live one gets
             // 25 seconds to release its files.
-            using (var parent = FindParent(parentId)) if (parent != null && !parent.WaitForExit(25000)) throw new IOException("请关闭正在运行的工作台后重试。");
+            using (var parent = FindParent(parentId)) if (parent != null && !System.Threading.SpinWait.SpinUntil(() => parent.HasExited, 25000)) throw new IOException("请关闭正在运行的工作台后重试。");
             Apply(updateRoot, target, new Version(args[3]));
             installed = true;
             var childArgs = args.Length == 5 ? "--server " + QuoteArgument(args[4]) : "";
