@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 static class WorkspaceUpdater
 {
-    static readonly string[] Files = new[] {
+    internal static readonly string[] Files = new[] {
         "Microsoft.Web.WebView2.Core.dll",
         "Microsoft.Web.WebView2.WinForms.dll",
         "WebView2Loader.dll",

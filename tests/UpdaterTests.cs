@@ -6,7 +6,7 @@ using Xunit;
 
 public class UpdaterTests
 {
-    static readonly string[] Files = { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "ProductWorkspaceUpdater.exe", "产品查找工作台.exe" };
+    static readonly string[] Files = WorkspaceUpdater.Files;
     readonly string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     readonly string install;
 
